@@ -41,12 +41,12 @@ namespace EasyService
             return results;
         }
 
-        private static async Task<(bool, double)> TryExecuteAsync(SqlConnection connection, string database, string sql, string path = null)
+        private static async Task<(bool, double)> TryExecuteAsync(SqlConnection connection, string database, string sql, string path = "")
         {
             var watch = Stopwatch.StartNew();
             await using var command = new SqlCommand(sql, connection) { CommandTimeout = 0 };
             command.Parameters.AddWithValue("@db", database);
-            command.Parameters.AddWithValue("@path", path ?? "");
+            command.Parameters.AddWithValue("@path", path);
             try
             {
                 await command.ExecuteNonQueryAsync();
